@@ -2,6 +2,7 @@ namespace Device
 {
 	using com.honeywell.guardian.applicationlogger;
 	using message;
+	using raeinstrument = message.raeinstrument;
 	using Modbus.Data;
 	using Modbus.Device;
 	using Modbus.Message;
