@@ -281,8 +281,7 @@ namespace Device
                 var poll = queryArray[iIdx];
                 var response = poll.Response;
 
-                // A missing response is skipped without clearing status, so its data slot stays
-                // null and the cast below would fail on it.
+                // A missing response fails the query, as a non-zero first data word does.
                 if (response != null && response.Data != null)
                 {
                     // A first data word of 0 means the item was read. Any other value marks the
@@ -315,6 +314,10 @@ namespace Device
                         ApplicationLogger.Instance.LogINFOString(string.Format("Failed to QuerySystemInformation {0}", iIdx));
                         status = false;
                     }
+                }
+                else
+                {
+                    status = false;
                 }
             }
 
@@ -431,6 +434,10 @@ namespace Device
                         ApplicationLogger.Instance.LogINFOString(string.Format("Failed to QuerySystemInformation {0}", iIdx));
                         status = false;
                     }
+                }
+                else
+                {
+                    status = false;
                 }
             }
 

@@ -258,6 +258,10 @@ namespace Device
                         status = false;
                     }
                 }
+                else
+                {
+                    status = false;
+                }
             }
 
             if (status)
@@ -407,6 +411,10 @@ namespace Device
                         ApplicationLogger.Instance.LogINFOString(string.Format("QuerySystemInformation {0}({1}) = {2}", queryArray[iIdx].Code, queryArray[iIdx].IndexPoll, response.Data[0]));
                         status = false;
                     }
+                }
+                else
+                {
+                    status = false;
                 }
             }
 

@@ -37,9 +37,9 @@ namespace Device
 			)
 		{
 			raeinstrument.SensorAlarmStatus state = raeinstrument.SensorAlarmStatus.SENSOR_STATUS_INIT;
-			// When several bits are set, the highest set bit decides: the loop runs from bit 0 to
-			// bit 7 and later matches overwrite earlier ones. For example, 0x06 gives HI, not
-			// HIHI. 0 gives INIT.
+			// When several bits are set, the lowest set bit, the most severe, decides: the loop
+			// runs from bit 0 to bit 7 and stops at the first match. For example, 0x06 gives HIHI.
+			// 0 gives INIT.
 			for (int i = 0; i < 8; i++)
 			{
 				byte b = (byte)(bySensorStatus & (1 << i));
@@ -81,6 +81,7 @@ namespace Device
 					{
 						state = raeinstrument.SensorAlarmStatus.SENSOR_STATUS_INIT;
 					}
+					break;
 				}
 			}
 			return state;
@@ -785,9 +786,7 @@ namespace Device
                     }
                     else
                     {
-                        // The mask is narrowed to a byte, so clearing the alarm bit also clears
-                        // the high byte of Status.
-                        DeviceList[i].Status &= unchecked((byte)~(byte)raeinstrument.DeviceAlarmStatus.DEVICE_STATUS_MONITOR_ALARM);
+                        DeviceList[i].Status &= unchecked((ushort)~(ushort)raeinstrument.DeviceAlarmStatus.DEVICE_STATUS_MONITOR_ALARM);
                     }
 
                     DeviceList[i].LastUpdateTime = DateTime.UtcNow;
@@ -1192,15 +1191,14 @@ namespace Device
 		public bool SetInhibit(byte channel, ModbusMaster master)
 		{
 			// (channel + channel) % 10 gives only even slots, 0 to 8. For example, channel 7 gives
-			// 14 % 10 = 4, so channels 2 and 7 share slot 4. The Channel sent in the block is
-			// always 0, whatever channel is passed.
-			CommandItem item = new CommandItem { Channel = 0, Code = CommandCode.SetInhibit, PointsToQuery = 1, SlaveAddress = SlaveAddress, modbusMaster = master, IndexPoll = (byte)(((channel) + channel) % MaxCommandPoll) };
+			// 14 % 10 = 4, so channels 2 and 7 share slot 4.
+			CommandItem item = new CommandItem { Channel = channel, Code = CommandCode.SetInhibit, PointsToQuery = 1, SlaveAddress = SlaveAddress, modbusMaster = master, IndexPoll = (byte)(((channel) + channel) % MaxCommandPoll) };
 			return CommandPoll(ref item, CancelToken);
 		}
 
 		public bool Clearinhibit(byte channel, ModbusMaster master)
 		{
-			CommandItem item = new CommandItem { Channel = 0, Code = CommandCode.Clearinhibit, PointsToQuery = 1, SlaveAddress = SlaveAddress, modbusMaster = master, IndexPoll = (byte)(((channel) + channel) % MaxCommandPoll) };
+			CommandItem item = new CommandItem { Channel = channel, Code = CommandCode.Clearinhibit, PointsToQuery = 1, SlaveAddress = SlaveAddress, modbusMaster = master, IndexPoll = (byte)(((channel) + channel) % MaxCommandPoll) };
 			return CommandPoll(ref item, CancelToken);
 		}
 
@@ -1536,9 +1534,10 @@ namespace Device
 
         public void QueryDeviceBasicInfo(ModbusMaster modbusMaster, byte channel)
         {
-            if (DeviceList[channel].DeviceChanged)
+            // A device whose information can't be read is not ready, so it is not reported.
+            if (DeviceList[channel].DeviceChanged && !DeviceList[channel].QueryDeviceInformation(modbusMaster, SlaveAddress, CancelToken))
             {
-                DeviceList[channel].QueryDeviceInformation(modbusMaster, SlaveAddress, CancelToken);
+                return;
             }
 
             if (DeviceList[channel].IsWirelessRelay)

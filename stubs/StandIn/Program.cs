@@ -1,0 +1,37 @@
+// The stand-in program: starts the stand-ins its options name, each on 127.0.0.1, and runs until
+// it is stopped (Ctrl+C).
+//   --controller PORT FILE   the controller (Controller.cs), described by FILE (stubs/controller.json)
+using System;
+using System.Threading;
+
+namespace StandIn
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            try
+            {
+                for (int i = 0; i < args.Length; i++)
+                {
+                    if (args[i] == "--controller")
+                    {
+                        Controller controller = Controller.Start(int.Parse(args[++i]), args[++i]);
+                        Console.WriteLine("Controller stand-in on 127.0.0.1:{0}", controller.Port);
+                    }
+                    else
+                    {
+                        throw new ArgumentException("unknown option " + args[i]);
+                    }
+                }
+            }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
+            {
+                Console.Error.WriteLine("{0}\nUsage: StandIn [--controller PORT FILE]", e.Message);
+                return 2;
+            }
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+    }
+}
