@@ -1,6 +1,7 @@
 // The stand-in program: starts the stand-ins its options name, each on 127.0.0.1, and runs until
 // it is stopped (Ctrl+C).
 //   --controller PORT FILE   the controller (Controller.cs), described by FILE (stubs/controller.json)
+//   --management PORT        the management server (ManagementServer.cs)
 using System;
 using System.Threading;
 
@@ -19,6 +20,11 @@ namespace StandIn
                         Controller controller = Controller.Start(int.Parse(args[++i]), args[++i]);
                         Console.WriteLine("Controller stand-in on 127.0.0.1:{0}", controller.Port);
                     }
+                    else if (args[i] == "--management")
+                    {
+                        ManagementServer server = new ManagementServer(int.Parse(args[++i]));
+                        Console.WriteLine("Management server stand-in on {0}", server.Url);
+                    }
                     else
                     {
                         throw new ArgumentException("unknown option " + args[i]);
@@ -27,7 +33,7 @@ namespace StandIn
             }
             catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
             {
-                Console.Error.WriteLine("{0}\nUsage: StandIn [--controller PORT FILE]", e.Message);
+                Console.Error.WriteLine("{0}\nUsage: StandIn [--controller PORT FILE] [--management PORT]", e.Message);
                 return 2;
             }
             Thread.Sleep(Timeout.Infinite);
