@@ -2,6 +2,7 @@
 // it is stopped (Ctrl+C).
 //   --controller PORT FILE   the controller (Controller.cs), described by FILE (stubs/controller.json)
 //   --management PORT        the management server (ManagementServer.cs)
+//   --pt PORT FILE           the PT message server (PTServer.cs), its messages in FILE (stubs/pt-messages.xml)
 using System;
 using System.Threading;
 
@@ -25,15 +26,20 @@ namespace StandIn
                         ManagementServer server = new ManagementServer(int.Parse(args[++i]));
                         Console.WriteLine("Management server stand-in on {0}", server.Url);
                     }
+                    else if (args[i] == "--pt")
+                    {
+                        PTServer server = new PTServer(int.Parse(args[++i]), args[++i]);
+                        Console.WriteLine("PT message server stand-in on {0}", server.Url);
+                    }
                     else
                     {
                         throw new ArgumentException("unknown option " + args[i]);
                     }
                 }
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
+            catch (Exception e)
             {
-                Console.Error.WriteLine("{0}\nUsage: StandIn [--controller PORT FILE] [--management PORT]", e.Message);
+                Console.Error.WriteLine("{0}\nUsage: StandIn [--controller PORT FILE] [--management PORT] [--pt PORT FILE]", e.Message);
                 return 2;
             }
             Thread.Sleep(Timeout.Infinite);
