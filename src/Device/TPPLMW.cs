@@ -1233,23 +1233,13 @@ namespace Device
 				}
 			}
 
-			for (int i = 0; i < EnabledChannel.Count; i += 2)
+			if (EnabledChannel.Exists(t => DeviceList[t].DeviceType == MeshDeviceType.mA))
 			{
-				byte channel = EnabledChannel[i];
-				UpdateChannelSignal(modbusMaster, SlaveAddress, channel, (byte)((i + 2) > EnabledChannel.Count ? EnabledChannel.Count - i : 2));
+				UpdateAnimation_mA(modbusMaster, SlaveAddress, 1, 8);
+				UpdateChannelSignal_mA(modbusMaster, SlaveAddress, 1, 8);
 			}
 
-			for (int i = 0; i < EnabledChannel.Count; i += 3)
-			{
-				byte channel = EnabledChannel[i];
-				UpdateWirelessStatus(modbusMaster, SlaveAddress, channel, (byte)((i + 3) > EnabledChannel.Count ? EnabledChannel.Count - i : 3));
-			}
-
-			for (int i = 0; i < EnabledChannel.Count; i += 4)
-			{
-				byte channel = EnabledChannel[i];
-				UpdateAnimation(modbusMaster, SlaveAddress, channel, (byte)((i + 4) > EnabledChannel.Count ? EnabledChannel.Count - i : 4));
-			}
+			UpdateCells(modbusMaster, EnabledChannel.FindAll(t => DeviceList[t].DeviceType != MeshDeviceType.mA));
 
 			RealTimeDataList.Clear();
 
@@ -1257,8 +1247,98 @@ namespace Device
 			{
 				byte channel = EnabledChannel[i];
                 raeinstrument.InstrumentRealtimeInfo data = ConvertDevice2Proto(DeviceList[channel]);
-				RealTimeDataList.Add(data);
+				if (data != null)
+				{
+					RealTimeDataList.Add(data);
+				}
 			}
+		}
+
+		private void UpdateCells(ModbusMaster modbusMaster, List<byte> wirelessDevices)
+		{
+            int cellStart = 0;
+            // Runs of consecutive channel numbers are grouped into one read of up to 4
+            // cells for animation, 2 for signal and 3 for wireless status. For example,
+            // channels 10, 11, 12 and 14 give animation reads of [10-12] and [14].
+            while (cellStart < wirelessDevices.Count)
+            {
+                byte channel = wirelessDevices[cellStart];
+                byte numberOfCell = 1;
+
+                // Support update up to aggregate four cells
+                for (int i = 1; i < 4; i++)
+                {
+                    if ((i + cellStart) >= wirelessDevices.Count)
+                    {
+                        break;
+                    }
+
+                    if (wirelessDevices[cellStart + i] != (channel + i))
+                    {
+                        break;
+                    }
+
+                    numberOfCell++;
+                }
+
+                // Animation
+                UpdateAnimation(modbusMaster, SlaveAddress, channel, numberOfCell);
+                cellStart += numberOfCell;
+            }
+
+            cellStart = 0;
+            while (cellStart < wirelessDevices.Count)
+            {
+                byte channel = wirelessDevices[cellStart];
+                byte numberOfCell = 1;
+
+                // Support update up to aggregate two cells
+                for (int i = 1; i < 2; i++)
+                {
+                    if ((i + cellStart) >= wirelessDevices.Count)
+                    {
+                        break;
+                    }
+
+                    if (wirelessDevices[cellStart + i] != (channel + i))
+                    {
+                        break;
+                    }
+
+                    numberOfCell++;
+                }
+
+                // Signal
+                UpdateChannelSignal(modbusMaster, SlaveAddress, channel, numberOfCell);
+                cellStart += numberOfCell;
+            }
+
+            cellStart = 0;
+            while (cellStart < wirelessDevices.Count)
+            {
+                byte channel = wirelessDevices[cellStart];
+                byte numberOfCell = 1;
+
+                // Support update up to aggregate three cells
+                for (int i = 1; i < 3; i++)
+                {
+                    if ((i + cellStart) >= wirelessDevices.Count)
+                    {
+                        break;
+                    }
+
+                    if (wirelessDevices[cellStart + i] != (channel + i))
+                    {
+                        break;
+                    }
+
+                    numberOfCell++;
+                }
+
+                // Wireless status
+                UpdateWirelessStatus(modbusMaster, SlaveAddress, channel, numberOfCell);
+                cellStart += numberOfCell;
+            }
 		}
 
 		public bool Poll(ModbusMaster modbusMaster, bool bStart)
@@ -1371,89 +1451,7 @@ namespace Device
                         wirelessDevices = new List<byte>();
                     }
 
-                    int cellStart = 0;
-                    // Runs of consecutive channel numbers are grouped into one read of up to 4
-                    // cells for animation, 2 for signal and 3 for wireless status. For example,
-                    // channels 10, 11, 12 and 14 give animation reads of [10-12] and [14].
-                    while (cellStart < wirelessDevices.Count)
-                    {
-                        byte channel = wirelessDevices[cellStart];
-                        byte numberOfCell = 1;
-
-                        // Support update up to aggregate four cells
-                        for (int i = 1; i < 4; i++)
-                        {
-                            if ((i + cellStart) >= wirelessDevices.Count)
-                            {
-                                break;
-                            }
-
-                            if (wirelessDevices[cellStart + i] != (channel + i))
-                            {
-                                break;
-                            }
-
-                            numberOfCell++;
-                        }
-
-                        // Animation
-                        UpdateAnimation(modbusMaster, SlaveAddress, channel, numberOfCell);
-                        cellStart += numberOfCell;
-                    }
-
-                    cellStart = 0;
-                    while (cellStart < wirelessDevices.Count)
-                    {
-                        byte channel = wirelessDevices[cellStart];
-                        byte numberOfCell = 1;
-
-                        // Support update up to aggregate two cells
-                        for (int i = 1; i < 2; i++)
-                        {
-                            if ((i + cellStart) >= wirelessDevices.Count)
-                            {
-                                break;
-                            }
-
-                            if (wirelessDevices[cellStart + i] != (channel + i))
-                            {
-                                break;
-                            }
-
-                            numberOfCell++;
-                        }
-
-                        // Signal
-                        UpdateChannelSignal(modbusMaster, SlaveAddress, channel, numberOfCell);
-                        cellStart += numberOfCell;
-                    }
-
-                    cellStart = 0;
-                    while (cellStart < wirelessDevices.Count)
-                    {
-                        byte channel = wirelessDevices[cellStart];
-                        byte numberOfCell = 1;
-
-                        // Support update up to aggregate three cells
-                        for (int i = 1; i < 3; i++)
-                        {
-                            if ((i + cellStart) >= wirelessDevices.Count)
-                            {
-                                break;
-                            }
-
-                            if (wirelessDevices[cellStart + i] != (channel + i))
-                            {
-                                break;
-                            }
-
-                            numberOfCell++;
-                        }
-
-                        // Wireless status
-                        UpdateWirelessStatus(modbusMaster, SlaveAddress, channel, numberOfCell);
-                        cellStart += numberOfCell;
-                    }
+                    UpdateCells(modbusMaster, wirelessDevices);
                     
 					RealTimeDataList.Clear();
 

@@ -136,12 +136,20 @@ namespace Device.Tests
         {
             using ControllerSession session = new ControllerSession();
             session.PollAll();
-            session.Controller.Channel(10).Sensors[0].Reading = 19.25f;
+            session.Controller.Channel(5).Sensors[0].Reading = 31.5f;
+            session.Controller.Channel(5).Sensors[0].Animation = (ushort)ChannelAnimation.A2_Alarm;
+            session.Controller.Channel(9).Sensors[0].Reading = 19.25f;
+            session.Controller.Channel(9).Sensors[0].Status = 0x04;
             session.Received = null;
 
             session.Device.UpdateData(session.Master);
 
-            Assert.Equal(19.25f, ControllerSession.Record(session.Device.RealTimeDataList, "LP-0010").record_info.sensor_record_info[0].reading);
+            List<InstrumentRealtimeInfo> records = session.Device.RealTimeDataList;
+            Assert.DoesNotContain(null, records);
+            SensorRecordInfo mA = ControllerSession.Record(records, session.Device.DeviceList[5].SerialNumber).record_info.sensor_record_info[0];
+            Assert.Equal((31.5f, 0x43u), (mA.reading, mA.sensor_alarm_status));
+            SensorRecordInfo wireless = ControllerSession.Record(records, "LD-0009").record_info.sensor_record_info[0];
+            Assert.Equal((19.25f, (uint)SensorAlarmStatus.SENSOR_STATUS_HI), (wireless.reading, wireless.sensor_alarm_status));
             Assert.Null(session.Received);
         }
 
