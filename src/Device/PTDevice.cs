@@ -113,11 +113,13 @@ namespace Device
 
                 XmlNodeList list = outputRoot.GetElementsByTagName(RETURNMESSAGE);
                 int sequence = list.Count;
-                if (sequence == 0)
+                while (sequence == 0)
                 {
                     // No Record, polling again
                     System.Threading.Thread.Sleep(5000);
-                    return GetMsgs(url, rid, out msgs);
+                    strOutput = GetData(url, strInput);
+                    output.LoadXml(strOutput);
+                    sequence = output.DocumentElement.GetElementsByTagName(RETURNMESSAGE).Count;
                 }
 
                 msgs = strOutput;
@@ -380,8 +382,6 @@ namespace Device
                 {
                     string[] battery = detail[4].Split('-');
                     
-                    updateRealtimeUserStatus.user_status.user_alarm_status = (ushort)(UserAlarmStatus.PANIC);
-                    updateRealtimeUserStatus.user_status.worker_status = (ushort)(WorkerStatus.PANIC);
                     instrumentRealtimeInfo.record_info.user_label2 = battery[1];
                 }
 

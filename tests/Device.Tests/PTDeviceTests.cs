@@ -44,6 +44,7 @@ namespace Device.Tests
             Assert.Equal("LAM", instrument.common_info.product_name);
             Assert.Equal("PT1001", instrument.common_info.serial_number);
             Assert.Equal((int)WorkerDownPhase.PRE, instrument.basic_info.worn_status);
+            Assert.Equal(((uint)UserAlarmStatus.MDWARNING, (uint)WorkerStatus.MDWARNING), (status.user_alarm_status, status.worker_status));
             Assert.Equal("Low", instrument.record_info.user_label2);
             Assert.Equal((uint)InstrumentAlarmStatus.FAULT, instrument.record_info.instrument_alarm_status);
             Assert.Equal(
