@@ -1889,7 +1889,7 @@ namespace Device
                 // treated as absent. FullScale is also sent under "over", alongside OverRange.
                 if (dev.SensorList[i].FullScale > -0.1)
                 {
-                    limit.limit_mask += (int)raeinstrument.SensorLimitInfo.LimitMaskBitMask.Limit_HasOverLimit;
+                    limit.limit_mask |= (int)raeinstrument.SensorLimitInfo.LimitMaskBitMask.Limit_HasOverLimit;
                     raeinstrument.SensorLimit limit8 = new raeinstrument.SensorLimit();
                     limit8.name = "over";
                     limit8.limit_value = dev.SensorList[i].FullScale;
