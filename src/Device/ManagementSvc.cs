@@ -20,11 +20,21 @@ namespace Device
         {
             try
             {
+                if (_channelFactory != null)
+                {
+                    _channelFactory.Abort();
+                }
+
                 Initialize(url);
                 StartSession();
             }
             catch (Exception)
             {
+                if (_channelFactory != null)
+                {
+                    _channelFactory.Abort();
+                }
+
                 throw;
             }
         }
@@ -42,6 +52,11 @@ namespace Device
             }
             catch (Exception ex)
             {
+                if (_channelFactory != null)
+                {
+                    _channelFactory.Abort();
+                }
+
                 throw;
             }
         }
