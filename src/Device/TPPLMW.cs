@@ -452,7 +452,7 @@ namespace Device
 			ChannelStatus[StatusID.Fault] = bChannelStatusAndSystemSummary[7];
 			ChannelStatus[StatusID.Warning] = bChannelStatusAndSystemSummary[33];
 
-			List<byte> returedChannel = new List<byte>();
+			List<byte> onlineChannels = new List<byte>();
 			OfflineChannel.Clear();
 			for (byte i = 1; i <= MaxDevice; i++)
 			{
@@ -498,15 +498,15 @@ namespace Device
 
 				if (DeviceList[i].ChannelStatus[StatusID.ChannelOnline])
 				{
-					returedChannel.Add(i);
+					onlineChannels.Add(i);
 				}
 			}
 
 			// EnabledChannel is replaced, never mutated, and it stays in ascending channel order.
 			// ChannelChanged is true only for the cycle in which the online set differs.
-			if (!EnabledChannel.SequenceEqual(returedChannel))
+			if (!EnabledChannel.SequenceEqual(onlineChannels))
 			{
-				EnabledChannel = returedChannel;
+				EnabledChannel = onlineChannels;
 				ChannelChanged = true;
 			}
 			else
@@ -1382,18 +1382,18 @@ namespace Device
                         ApplicationLogger.Instance.LogINFOString( string.Format("Devices changed: {0}", devicesChanged.Count));
                     }
 
-                    List<byte> wirelessDevicesChanged = null;
+                    List<byte> nonWirelessDevicesChanged = null;
                     if (devicesChanged.Count > 0)
                     {
                         // This filter keeps the non-wireless changed devices. When there are none,
                         // only the first changed device is queried this cycle, which spreads the
                         // re-query work across polls.
-                        wirelessDevicesChanged = devicesChanged.FindAll(t => DeviceList[t].DeviceType != MeshDeviceType.Wireless);
-                        if (wirelessDevicesChanged != null && wirelessDevicesChanged.Count > 0)
+                        nonWirelessDevicesChanged = devicesChanged.FindAll(t => DeviceList[t].DeviceType != MeshDeviceType.Wireless);
+                        if (nonWirelessDevicesChanged != null && nonWirelessDevicesChanged.Count > 0)
                         {
-                            for (int i = 0; i < wirelessDevicesChanged.Count; i++)
+                            for (int i = 0; i < nonWirelessDevicesChanged.Count; i++)
                             {
-                                QueryDeviceBasicInfo(modbusMaster, wirelessDevicesChanged[i]);
+                                QueryDeviceBasicInfo(modbusMaster, nonWirelessDevicesChanged[i]);
                             }
                         }
                         else
@@ -1708,10 +1708,10 @@ namespace Device
 				record.zigbee_data.signal = (int)dev.RcmSignal;
 				record.zigbee_data.parent_id = (int)dev.ParentAddress;
 
-				MeshDevice neighboor = DeviceList.Values.ToList().Find(t => t.EUID == dev.ParentAddress);
-				if (neighboor != null)
+				MeshDevice parentDevice = DeviceList.Values.ToList().Find(t => t.EUID == dev.ParentAddress);
+				if (parentDevice != null)
 				{
-					record.radio_data.serial_number = neighboor.SerialNumber;
+					record.radio_data.serial_number = parentDevice.SerialNumber;
 				}
 			}
 
