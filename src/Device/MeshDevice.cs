@@ -174,15 +174,15 @@ namespace Device
             // Each channel owns a 0x10-register block for its status, so channel 1 starts at
             // 0x0430 and channel 3 at 0x0450. Index 0 would wrap the ushort, so indexes are
             // expected to start at 1.
-            Register.ChannelStatus = (ushort)(0x0430 + 0x10 * (Index - 1));
+            Register.ChannelStatus = (ushort)(RegisterAddress.ChannelStatus + 0x10 * (Index - 1));
 
             // Channels 1 to 8 use one register per channel and have no wireless status block. From
             // channel 9 on, each channel gets a wider stride.
             if (Index <= 8)
             {
-                Register.IntegerSignal = (ushort)(1000 + (Index - 1));
-                Register.FloatSignal = (ushort)(5000 + 2 * (Index - 1));
-                Register.Animation = (ushort)(3000 + (Index - 1));
+                Register.IntegerSignal = (ushort)(RegisterAddress.IntegerSignal + (Index - 1));
+                Register.FloatSignal = (ushort)(RegisterAddress.FloatSignal + 2 * (Index - 1));
+                Register.Animation = (ushort)(RegisterAddress.Animation + (Index - 1));
                 Register.WirelessStatus = 0;
             }
             else
@@ -196,7 +196,7 @@ namespace Device
                 Register.Animation = (ushort)(3008 + 16 * (Index - 9));
                 // Each wireless channel has a 20-register status block (0x14), so channel 9 is at
                 // 8100 and channel 10 at 8120.
-                Register.WirelessStatus = (ushort)(8100 + 0x014 * (Index - 9));
+                Register.WirelessStatus = (ushort)(RegisterAddress.WirelessStatus + 0x014 * (Index - 9));
             }
         }
 
@@ -264,7 +264,7 @@ namespace Device
                 queryArray[iIdx].modbusMaster = modbusMaster;
                 queryArray[iIdx].SlaveAddress = slaveAddress;
                 // IndexPoll takes values 0 to 9 and wraps around after ten items.
-                queryArray[iIdx].IndexPoll = (byte)(iIdx % 10);
+                queryArray[iIdx].IndexPoll = (byte)(iIdx % TPPLMW.MaxQueryPoll);
             }
 
             bool status = TPPLMW.QueryPolls(ref queryArray, cancelToken);
@@ -392,7 +392,7 @@ namespace Device
             {
                 queryArray[iIdx].modbusMaster = modbusMaster;
                 queryArray[iIdx].SlaveAddress = slaveAddress;
-                queryArray[iIdx].IndexPoll = (byte)(iIdx % 10);
+                queryArray[iIdx].IndexPoll = (byte)(iIdx % TPPLMW.MaxQueryPoll);
             }
 
             bool status = TPPLMW.QueryPolls(ref queryArray, cancelToken);

@@ -196,7 +196,7 @@ namespace Device
             {
                 queryArray[iIdx].modbusMaster = modbusMaster;
                 queryArray[iIdx].SlaveAddress = slaveAddress;
-                queryArray[iIdx].IndexPoll = (byte)(iIdx % 10);
+                queryArray[iIdx].IndexPoll = (byte)(iIdx % TPPLMW.MaxQueryPoll);
             }
 
             bool status = TPPLMW.QueryPolls(ref queryArray, cancelToken);
@@ -355,7 +355,7 @@ namespace Device
             {
                 queryArray[iIdx].modbusMaster = modbusMaster;
                 queryArray[iIdx].SlaveAddress = slaveAddress;
-                queryArray[iIdx].IndexPoll = (byte)(iIdx % 10);
+                queryArray[iIdx].IndexPoll = (byte)(iIdx % TPPLMW.MaxQueryPoll);
             }
 
             bool status = TPPLMW.QueryPolls(ref queryArray, cancelToken);

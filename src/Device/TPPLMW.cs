@@ -431,7 +431,7 @@ namespace Device
 			// Two 608-input reads fill the 1216-entry buffer (76 × 16): inputs 1024..1631 go to
 			// [0..607] and 1632..2239 go to [608..1215]. A null read leaves the previous contents
 			// in place.
-			bool[] inputs = modbusMaster.ReadInputs(this.SlaveAddress, 1024, 608);
+			bool[] inputs = modbusMaster.ReadInputs(this.SlaveAddress, (ushort)RegisterAddress.SystemSummary, 608);
 			if (inputs != null)
 			{
 				inputs.CopyTo(bChannelStatusAndSystemSummary, 0);
@@ -529,7 +529,7 @@ namespace Device
 				return false;
 			}
 
-			ushort[] statusAndSetting = modbusMaster.ReadInputRegisters(this.SlaveAddress, 900, 7);
+			ushort[] statusAndSetting = modbusMaster.ReadInputRegisters(this.SlaveAddress, (ushort)RegisterAddress.SystemStatus, 7);
 			if (statusAndSetting == null)
 			{
 				return false;
@@ -1133,7 +1133,7 @@ namespace Device
 				ReadWriteMultipleRegistersRequest readWrite = new ReadWriteMultipleRegistersRequest(item.SlaveAddress,
 					(ushort)(1004 + (item.IndexPoll * 100)),
 					item.PointsToQuery,
-					(ushort)(Timeout + (item.IndexPoll * 100)),
+					(ushort)(RegisterAddress.CommandPoll + (item.IndexPoll * 100)),
 					writeRegisterData);
 
 				// Write the command block after the poll base address
