@@ -111,7 +111,7 @@ namespace Device
             try
             {
                 string[] field = url.Split(':');
-                bool secured = field[0] == "http" ? false : true;
+                bool secured = field[0] != "http";
                 string userName = "system";
                 string password = "MANAGEMENT_PASSWORD_PLACEHOLDER";
 

@@ -278,8 +278,7 @@ namespace Device
             object[] data = new object[queryArray.Length];
             for (int iIdx = 0; iIdx < queryArray.Length; iIdx++)
             {
-                var poll = queryArray[iIdx];
-                var response = poll.Response;
+                var response = queryArray[iIdx].Response;
 
                 // A missing response fails the query, as a non-zero first data word does.
                 if (response != null && response.Data != null)
@@ -405,8 +404,7 @@ namespace Device
             object[] data = new object[queryArray.Length];
             for (int iIdx = 0; iIdx < queryArray.Length; iIdx++)
             {
-                var poll = queryArray[iIdx];
-                var response = poll.Response;
+                var response = queryArray[iIdx].Response;
 
                 if (response != null && response.Data != null)
                 {

@@ -110,32 +110,31 @@ namespace Device
         /// </summary>
         public void ConvertAnimationToStatus()
         {
-            ChannelAnimation animation = this.Animation;
-            if (animation == ChannelAnimation.Normally)
+            if (Animation == ChannelAnimation.Normally)
             {
                 Status = 0x00;
             }
-            else if (animation == ChannelAnimation.A1_Alarm)
+            else if (Animation == ChannelAnimation.A1_Alarm)
             {
                 Status = 0x44;
             }
-            else if (animation == ChannelAnimation.A2_Alarm)
+            else if (Animation == ChannelAnimation.A2_Alarm)
             {
                 Status = 0x43;
             }
-            else if (animation == ChannelAnimation.A3_Alarm)
+            else if (Animation == ChannelAnimation.A3_Alarm)
             {
                 Status = 0x42;
             }
-            else if (animation == ChannelAnimation.STEL_Alarm)
+            else if (Animation == ChannelAnimation.STEL_Alarm)
             {
                 Status = 0x46;
             }
-            else if (animation == ChannelAnimation.TWA_Alarm)
+            else if (Animation == ChannelAnimation.TWA_Alarm)
             {
                 Status = 0x47;
             }
-            else if (animation == ChannelAnimation.Fault)
+            else if (Animation == ChannelAnimation.Fault)
             {
                 Status = 0x3F;
             }
@@ -209,8 +208,7 @@ namespace Device
             object[] data = new object[queryArray.Length];
             for (int iIdx = 0; iIdx < queryArray.Length; iIdx++)
             {
-                var poll = queryArray[iIdx];
-                var response = poll.Response;
+                var response = queryArray[iIdx].Response;
 
                 if (response != null && response.Data != null)
                 {
@@ -368,8 +366,7 @@ namespace Device
             object[] data = new object[queryArray.Length];
             for (int iIdx = 0; iIdx < queryArray.Length; iIdx++)
             {
-                var poll = queryArray[iIdx];
-                var response = poll.Response;
+                var response = queryArray[iIdx].Response;
 
                 if (response != null && response.Data != null)
                 {

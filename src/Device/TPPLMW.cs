@@ -28,10 +28,6 @@ namespace Device
 
 		public const int Timeout = 1000;
 
-		#endregion STATIC
-
-		#region STATIC
-
 		private static raeinstrument.SensorAlarmStatus ConvertSensorStatus(
 			byte bySensorStatus
 			)
@@ -763,7 +759,7 @@ namespace Device
 			}
 
 			ushort startIndex = DeviceList[firstChannel].Register.Animation;
-			ushort numberOfPoints = (ushort)(numberofChannel);
+			ushort numberOfPoints = numberofChannel;
 			ushort[] registers = modbusMaster.ReadInputRegisters(slaveAddress, startIndex, numberOfPoints);
 
 			if (registers == null)
@@ -778,7 +774,7 @@ namespace Device
                     // The registers are indexed by (channel - 1), not by the offset from
                     // firstChannel. This works as the only caller reads channels 1 through 8 from
                     // firstChannel 1.
-                    DeviceList[i].SensorList[0].Animation = (ChannelAnimation)registers[(i) - 1];
+                    DeviceList[i].SensorList[0].Animation = (ChannelAnimation)registers[i - 1];
                     DeviceList[i].SensorList[0].ConvertAnimationToStatus();
                     if(DeviceList[i].SensorList[0].Status != (byte)raeinstrument.SensorAlarmStatus.SENSOR_STATUS_INIT)
                     {
@@ -916,7 +912,7 @@ namespace Device
                 master.ExecuteCustomMessage<WriteMultipleRegistersResponse>(writeRequest);
 
                 ApplicationLogger.Instance.LogDEBUGInformation(string.Format("QueryPoll {0} for {1}:ReadRequest", indexPoll, queryCode));
-                ReadHoldingInputRegistersResponse response = (ReadHoldingInputRegistersResponse)master.ExecuteCustomMessage<ReadHoldingInputRegistersResponse>(readWrite.ReadRequest);
+                ReadHoldingInputRegistersResponse response = master.ExecuteCustomMessage<ReadHoldingInputRegistersResponse>(readWrite.ReadRequest);
 
                 ApplicationLogger.Instance.LogDEBUGInformation(string.Format("QueryPoll {0} for {1}:Done", indexPoll, queryCode));
 
@@ -1034,7 +1030,7 @@ namespace Device
                     return null;
 				}
 
-				ReadHoldingInputRegistersResponse response = (ReadHoldingInputRegistersResponse)item.modbusMaster.ExecuteCustomMessage<ReadHoldingInputRegistersResponse>(readWrite.ReadRequest);
+				ReadHoldingInputRegistersResponse response = item.modbusMaster.ExecuteCustomMessage<ReadHoldingInputRegistersResponse>(readWrite.ReadRequest);
                 ApplicationLogger.Instance.LogDEBUGInformation(string.Format("QueryPollStep3 {0} for {1}:Done", item.IndexPoll, item.Code));
 
                 DateTime stopTime = DateTime.Now;
@@ -1157,8 +1153,7 @@ namespace Device
 				item.modbusMaster.ExecuteCustomMessage<WriteMultipleRegistersResponse>(writeRequest);
 
 				ApplicationLogger.Instance.LogDEBUGInformation(string.Format("CommandPollStep3 {0} for {1}:ReadRequest", item.IndexPoll, item.Code));
-				ReadHoldingInputRegistersResponse response = (ReadHoldingInputRegistersResponse)item.modbusMaster.ExecuteCustomMessage<ReadHoldingInputRegistersResponse>(readWrite.ReadRequest);
-				item.Response = response;
+				item.Response = item.modbusMaster.ExecuteCustomMessage<ReadHoldingInputRegistersResponse>(readWrite.ReadRequest);
 
 				DateTime stopTime = DateTime.Now;
 				ApplicationLogger.Instance.LogDEBUGInformation(string.Format("CommandPoll({0}):{1} ms", item.Code, (stopTime - startTime).TotalMilliseconds));
@@ -1192,13 +1187,13 @@ namespace Device
 		{
 			// (channel + channel) % 10 gives only even slots, 0 to 8. For example, channel 7 gives
 			// 14 % 10 = 4, so channels 2 and 7 share slot 4.
-			CommandItem item = new CommandItem { Channel = channel, Code = CommandCode.SetInhibit, PointsToQuery = 1, SlaveAddress = SlaveAddress, modbusMaster = master, IndexPoll = (byte)(((channel) + channel) % MaxCommandPoll) };
+			CommandItem item = new CommandItem { Channel = channel, Code = CommandCode.SetInhibit, PointsToQuery = 1, SlaveAddress = SlaveAddress, modbusMaster = master, IndexPoll = (byte)((channel + channel) % MaxCommandPoll) };
 			return CommandPoll(ref item, CancelToken);
 		}
 
 		public bool Clearinhibit(byte channel, ModbusMaster master)
 		{
-			CommandItem item = new CommandItem { Channel = channel, Code = CommandCode.Clearinhibit, PointsToQuery = 1, SlaveAddress = SlaveAddress, modbusMaster = master, IndexPoll = (byte)(((channel) + channel) % MaxCommandPoll) };
+			CommandItem item = new CommandItem { Channel = channel, Code = CommandCode.Clearinhibit, PointsToQuery = 1, SlaveAddress = SlaveAddress, modbusMaster = master, IndexPoll = (byte)((channel + channel) % MaxCommandPoll) };
 			return CommandPoll(ref item, CancelToken);
 		}
 
@@ -1674,14 +1669,12 @@ namespace Device
 			raeinstrument.InstrumentRecordInfo record = new raeinstrument.InstrumentRecordInfo();
 			// The timestamp counts seconds since 1970 from the last register update. The (int)
 			// cast limits it to a 32-bit range.
-			record.gmt_timestamp = (long)(int)(dev.LastUpdateTime - DateTime.Parse("1970-01-01 00:00:00")).TotalSeconds; ;
+			record.gmt_timestamp = (long)(int)(dev.LastUpdateTime - DateTime.Parse("1970-01-01 00:00:00")).TotalSeconds;
 			record.instrument_fault_status = 0;
 			// Power packs the power type in its high byte and the battery percent in its low byte,
 			// the same layout as the system power register.
 			record.power_type = (uint)dev.Power >> 8;
-            ushort batteryFaultStatus = (ushort)raeinstrument.DeviceAlarmStatus.DEVICE_STATUS_BATTERY_LOW;
-            int result = batteryFaultStatus & dev.Status;
-            record.instrument_alarm_status = (result > 0) ? (uint)raeinstrument.InstrumentRecordInfo.AlarmBitMask.Instrument_Alarm_BatteryLow : 0;
+            record.instrument_alarm_status = (dev.Status & (ushort)raeinstrument.DeviceAlarmStatus.DEVICE_STATUS_BATTERY_LOW) > 0 ? (uint)raeinstrument.InstrumentRecordInfo.AlarmBitMask.Instrument_Alarm_BatteryLow : 0;
 			record.hardware_info = (uint)raeinstrument.InstrumentRecordInfo.HardwareInfoBitMask.Hardware_HasBatteryPercent;
             record.battery_percent = dev.Power & 0xff;
 
@@ -1694,8 +1687,8 @@ namespace Device
 
 			record.radio_data = new raeinstrument.RadioData();
 			record.radio_data.channel_id = 0;
-			record.radio_data.radio_id = (int)dev.EUID;
-			record.radio_data.rf_signal = (int)dev.RcmSignal;
+			record.radio_data.radio_id = dev.EUID;
+			record.radio_data.rf_signal = dev.RcmSignal;
 			// The radio serial defaults to the controller's serial. It is replaced by the parent
 			// node's serial when a parent with a matching EUID is listed, and is cut to at most 23
 			// characters.
@@ -1705,8 +1698,8 @@ namespace Device
 			{
 				record.hardware_info += (uint)raeinstrument.InstrumentRecordInfo.HardwareInfoBitMask.Hardware_HasZigbee;
 				record.zigbee_data = new raeinstrument.ZigbeeData();
-				record.zigbee_data.signal = (int)dev.RcmSignal;
-				record.zigbee_data.parent_id = (int)dev.ParentAddress;
+				record.zigbee_data.signal = dev.RcmSignal;
+				record.zigbee_data.parent_id = dev.ParentAddress;
 
 				MeshDevice parentDevice = DeviceList.Values.ToList().Find(t => t.EUID == dev.ParentAddress);
 				if (parentDevice != null)
@@ -1770,9 +1763,9 @@ namespace Device
 
 				sc.common_info = new raeinstrument.SensorCommonInfo();
 				sc.common_info.sensor_name = dev.SensorList[i].GasName;
-				sc.common_info.sensor_id = (int)dev.SensorList[i].SensorID;
+				sc.common_info.sensor_id = dev.SensorList[i].SensorID;
 				sc.common_info.unit_name = dev.SensorList[i].GasUnit;
-				sc.common_info.unit_id = (int)dev.SensorList[i].UnitID;
+				sc.common_info.unit_id = dev.SensorList[i].UnitID;
 
 				if (sc.common_info.sensor_id == 0)
 				{
@@ -1804,7 +1797,7 @@ namespace Device
 					}
 				}
 
-				sc.common_info.decimal_point = (int)dev.SensorList[i].DecimalPoint;
+				sc.common_info.decimal_point = dev.SensorList[i].DecimalPoint;
 
                 // Sensor version 1 reports a bit field that is collapsed to one status. Other
                 // versions pass the raw value through.
@@ -1814,11 +1807,11 @@ namespace Device
                 }
                 else
                 {
-                    sc.sensor_alarm_status = (uint)dev.SensorList[i].Status;
+                    sc.sensor_alarm_status = dev.SensorList[i].Status;
                 }
 				sc.reading = dev.SensorList[i].Reading;
-				sc.sensor_detection_mode = (uint)dev.SensorList[i].DetectionMode;
-				sc.voc_gas_index = (int)dev.SensorList[i].MeasurmentGasID;
+				sc.sensor_detection_mode = dev.SensorList[i].DetectionMode;
+				sc.voc_gas_index = dev.SensorList[i].MeasurmentGasID;
 
 				raeinstrument.SensorLimitInfo limit = new raeinstrument.SensorLimitInfo();
 
